@@ -71,7 +71,7 @@ public static class VanillaContent
         Item(name, new ItemDrop.ItemData.SharedData { m_attack = attack, m_secondaryAttack = new Attack { m_attackForce = 20f, m_attackCooldown = 1f } });
 
     private static GameObject Weapon(string name, ItemType type, HitData.DamageTypes damages, HitData.DamageTypes damagesPerLevel, float aiAttackInterval) =>
-        Item(name, new ItemDrop.ItemData.SharedData { m_itemType = type, m_damages = damages, m_damagesPerLevel = damagesPerLevel, m_aiAttackInterval = aiAttackInterval });
+        Item(name, new ItemDrop.ItemData.SharedData { m_itemType = type, m_attack = new Attack(), m_damages = damages, m_damagesPerLevel = damagesPerLevel, m_aiAttackInterval = aiAttackInterval });
 
     private static GameObject Summon(string name, float health, float walkSpeed, float runSpeed, GameObject weapon) =>
         Prefab(name, new Humanoid { m_health = health, m_walkSpeed = walkSpeed, m_runSpeed = runSpeed, m_defaultItems = new[] { weapon } }, new Tameable());
