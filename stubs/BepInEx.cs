@@ -21,12 +21,10 @@ namespace BepInEx
         {
             this.GUID = GUID;
             this.Name = Name;
-            this.Version = Version;
         }
 
         public string GUID { get; }
         public string Name { get; }
-        public string Version { get; }
     }
 
     [AttributeUsage(AttributeTargets.Class, AllowMultiple = true)]
@@ -34,12 +32,7 @@ namespace BepInEx
     {
         public BepInDependency(string DependencyGUID, string MinimumVersion)
         {
-            this.DependencyGUID = DependencyGUID;
-            this.MinimumVersion = MinimumVersion;
         }
-
-        public string DependencyGUID { get; }
-        public string MinimumVersion { get; }
     }
 
     /// <summary>Folders the host gives the loader.</summary>

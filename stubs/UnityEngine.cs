@@ -91,11 +91,7 @@ public class Component : Object
     }
 }
 
-public class Behaviour : Component
-{
-}
-
-public class MonoBehaviour : Behaviour
+public class MonoBehaviour : Component
 {
     public void StartCoroutine(IEnumerator routine)
     {
@@ -109,10 +105,7 @@ public sealed class WaitForSeconds
 {
     public WaitForSeconds(float seconds)
     {
-        Seconds = seconds;
     }
-
-    public float Seconds { get; }
 }
 
 public static class Mathf

@@ -17,8 +17,7 @@ public class ItemDrop : Component
         {
             None,
             OneHandedWeapon,
-            Bow,
-            TwoHandedWeapon
+            Bow
         }
 
         public class SharedData
