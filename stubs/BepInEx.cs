@@ -187,10 +187,10 @@ namespace BepInEx.Configuration
             foreach (string raw in File.ReadAllLines(configPath))
             {
                 string line = raw.Trim();
+                int split = line.IndexOf('=');
                 if (line.StartsWith("[", StringComparison.Ordinal) && line.EndsWith("]", StringComparison.Ordinal)) section = line.Substring(1, line.Length - 2);
-                else if (!line.StartsWith("#", StringComparison.Ordinal) && line.IndexOf('=') > 0)
+                else if (!line.StartsWith("#", StringComparison.Ordinal) && split > 0)
                 {
-                    int split = line.IndexOf('=');
                     var definition = new ConfigDefinition(section, line.Substring(0, split).Trim());
                     if (!_unbound.ContainsKey(definition)) _order.Add(definition);
                     _unbound[definition] = line.Substring(split + 1).Trim();
@@ -225,12 +225,9 @@ namespace BepInEx.Configuration
                 text.Append('[').Append(section.Key).AppendLine("]").AppendLine();
                 foreach (ConfigDefinition definition in section)
                 {
-                    if (_entries.TryGetValue(definition, out ConfigEntryBase entry))
-                    {
-                        if (!string.IsNullOrEmpty(entry.Description.Description)) text.Append("## ").AppendLine(entry.Description.Description);
-                        text.Append(definition.Key).Append(" = ").AppendLine(Write(entry.BoxedValue)).AppendLine();
-                    }
-                    else text.Append(definition.Key).Append(" = ").AppendLine(_unbound[definition]).AppendLine();
+                    _entries.TryGetValue(definition, out ConfigEntryBase entry);
+                    if (!string.IsNullOrEmpty(entry?.Description.Description)) text.Append("## ").AppendLine(entry.Description.Description);
+                    text.Append(definition.Key).Append(" = ").AppendLine(entry != null ? Write(entry.BoxedValue) : _unbound[definition]).AppendLine();
                 }
             }
             string folder = Path.GetDirectoryName(ConfigFilePath);

@@ -22,13 +22,7 @@ public class Object
     public static GameObject Instantiate(GameObject original)
     {
         var copy = new GameObject(original.name + "(Clone)");
-        foreach (Component component in original.Components)
-        {
-            var clone = (Component)component.MemberwiseClone();
-            clone.gameObject = copy;
-            copy.Components.Add(clone);
-        }
-        foreach (Component component in copy.Components) Run(component, "Awake");
+        foreach (Component component in original.Components) copy.Add((Component)component.MemberwiseClone());
         foreach (Component component in copy.Components) Run(component, "Start");
         return copy;
     }

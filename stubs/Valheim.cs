@@ -162,7 +162,6 @@ public class Humanoid : Character
     public float m_runSpeed;
     public GameObject[] m_defaultItems;
     public ItemDrop.ItemData m_rightItem;
-    public Attack m_currentAttack;
     public float m_attackTime;
 
     public ItemDrop.ItemData GetCurrentWeapon() => m_rightItem;
@@ -177,9 +176,8 @@ public class Humanoid : Character
     [MethodImpl(MethodImplOptions.NoInlining)]
     public bool StartAttack(Character target, bool secondaryAttack)
     {
-        m_currentAttack = secondaryAttack ? m_rightItem?.m_shared.m_secondaryAttack : m_rightItem?.m_shared.m_attack;
         m_attackTime = 0f;
-        return m_currentAttack != null;
+        return (secondaryAttack ? m_rightItem?.m_shared.m_secondaryAttack : m_rightItem?.m_shared.m_attack) != null;
     }
 
     /// <summary>Advances the current attack; m_attackTime keeps the time it has run.</summary>

@@ -35,7 +35,7 @@ internal sealed class PluginHost : IDisposable
 
     public ConfigEntry<T> Entry<T>(string section, string key) => Plugin.Config.Bind(new ConfigDefinition(section, key), default(T));
 
-    public bool Browsable<T>(string section, string key) => Entry<T>(section, key).Description.Tags.OfType<ConfigurationManagerAttributes>().Single().Browsable;
+    public ConfigurationManagerAttributes Ui<T>(string section, string key) => Entry<T>(section, key).Description.Tags.OfType<ConfigurationManagerAttributes>().Single();
 
     public static T Component<T>(string prefab) => PrefabManager.Instance.GetPrefab(prefab).GetComponent<T>();
 

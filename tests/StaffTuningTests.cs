@@ -1,5 +1,4 @@
 using System.IO;
-using System.Linq;
 using System.Text.RegularExpressions;
 using Jotunn.Managers;
 using MagicStaffTweaker.Core;
@@ -15,9 +14,9 @@ public class StaffTuningTests
         using var host = new PluginHost(prefabsAvailable: false);
         foreach (StaffDefinition staff in VanillaStaffs.All)
             Assert.True(host.Plugin.Config.ContainsKey(new BepInEx.Configuration.ConfigDefinition(staff.DisplayName, "Cast Time Multiplier")), staff.DisplayName);
-        Assert.True(host.Browsable<float>("Staff of Embers", "Eitr Cost"));
-        Assert.False(host.Browsable<float>("Staff of Embers", "Summon Health"));
-        Assert.False(host.Browsable<ModifierMode>("Internal / Staff of Embers", "Eitr Cost Mode"));
+        Assert.True(host.Ui<float>("Staff of Embers", "Eitr Cost").Browsable);
+        Assert.False(host.Ui<float>("Staff of Embers", "Summon Health").Browsable);
+        Assert.False(host.Ui<ModifierMode>("Internal / Staff of Embers", "Eitr Cost Mode").Browsable);
     }
 
     [Fact]
@@ -26,9 +25,9 @@ public class StaffTuningTests
         using var host = new PluginHost();
         Assert.Equal(35f, host.Entry<float>("Staff of Embers", "Eitr Cost").Value);
         Assert.Equal(3.5f, host.Entry<float>("Staff of Embers", "Explosion / AOE Radius").Value);
-        Assert.Contains("Vanilla: 35.", host.Entry<float>("Staff of Embers", "Eitr Cost").Description.Tags.OfType<Jotunn.Configs.ConfigurationManagerAttributes>().Single().Description);
-        Assert.False(host.Browsable<float>("Staff of Embers", "Cooldown"));
-        Assert.True(host.Browsable<float>("Staff of the Wild", "Cooldown"));
+        Assert.Contains("Vanilla: 35.", host.Ui<float>("Staff of Embers", "Eitr Cost").Description);
+        Assert.False(host.Ui<float>("Staff of Embers", "Cooldown").Browsable);
+        Assert.True(host.Ui<float>("Staff of the Wild", "Cooldown").Browsable);
     }
 
     [Fact]
