@@ -37,6 +37,7 @@ foreach (StaffDefinition staff in VanillaStaffs.All)
             {
                 if (field.GetValue(component) is GameObject linked) queue.Enqueue(linked);
                 else if (field.GetValue(component) is GameObject[] many) foreach (GameObject item in many) queue.Enqueue(item);
+                else if (field.GetValue(component) is StatusEffect effect) Console.WriteLine($"  {prefab.name} status effect {effect.name}: {Values(effect)}");
             }
         }
     }

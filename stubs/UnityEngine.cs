@@ -1,5 +1,5 @@
 // Stand-in for the Unity engine (UnityEngine): a plain stand-in, not the engine. It holds only what the plugin and
-// the stand-in game call: named objects with ids, GameObjects holding components, Awake, Start and OnDestroy run
+// the stand-in game call: named objects with ids, GameObjects holding components, assets, Awake, Start and OnDestroy run
 // the way Unity runs them, and coroutines run through at once instead of over frames.
 using System;
 using System.Collections;
@@ -83,6 +83,11 @@ public class Component : Object
         get => gameObject?.name ?? base.name;
         set => base.name = value;
     }
+}
+
+/// <summary>An asset that is held by the fields that use it, not by any GameObject.</summary>
+public class ScriptableObject : Object
+{
 }
 
 public class MonoBehaviour : Component

@@ -57,6 +57,7 @@ public class Projectile : Component
     public float m_force;
     public float m_forceStagger;
     public GameObject m_spawnOnHit;
+    public StatusEffect m_statusEffect;
 }
 
 public class Aoe : Component
@@ -66,7 +67,8 @@ public class Aoe : Component
     public float m_forceStagger;
 }
 
-public class StatusEffect : Component
+/// <summary>A status effect is an asset: the attacks and projectiles that apply it hold it in a field.</summary>
+public class StatusEffect : ScriptableObject
 {
     public string m_name;
     public float m_ttl;

@@ -1,5 +1,6 @@
 // Stand-in for Valheim's game content: the 12 vanilla staff prefabs, each an ItemDrop with a primary and a
-// secondary Attack, and the payload and summon prefabs their attacks fire or spawn, with plausible vanilla values.
+// secondary Attack, the payload and summon prefabs their attacks fire or spawn and the status effects they apply,
+// with plausible vanilla values.
 // Load() builds it all anew; the start and the tests both use it.
 using System.Collections.Generic;
 using UnityEngine;
@@ -17,7 +18,7 @@ public static class VanillaContent
                 m_spawnOnHit = Prefab("staff_fireball_explosion", new Aoe { m_radius = 3.5f, m_force = 60f, m_forceStagger = 60f }) }) });
         Staff("StaffIceShards", new Attack { m_attackEitr = 5f, m_attackForce = 5f, m_projectileVel = 60f, m_projectileAccuracyMin = 3f, m_projectiles = 2, m_attackWarmup = 0.1f,
             m_attackProjectile = Prefab("staff_iceshards_projectile", new Projectile { m_ttl = 2f, m_force = 10f, m_forceStagger = 10f,
-                m_spawnOnHit = Prefab("staff_iceshards_frost", new StatusEffect { m_name = "$se_frost", m_duration = 5f, m_ttl = 5f }) }) });
+                m_statusEffect = new StatusEffect { name = "staff_iceshards_frost", m_name = "$se_frost", m_duration = 5f, m_ttl = 5f } }) });
         Staff("StaffClusterbomb", new Attack { m_attackEitr = 30f, m_attackForce = 30f, m_projectileVel = 20f, m_projectileAccuracyMin = 10f, m_projectiles = 12, m_attackDrawTime = 0.5f, m_attackWarmup = 0.3f,
             m_attackProjectile = Prefab("staff_clusterbomb_projectile", new Projectile { m_ttl = 3f, m_force = 50f, m_forceStagger = 50f,
                 m_spawnOnHit = Prefab("staff_clusterbomb_explosion", new Aoe { m_radius = 4f, m_force = 50f, m_forceStagger = 50f }) }) });
@@ -33,15 +34,14 @@ public static class VanillaContent
             animals.Add(Summon(animal + "_spiritcaller", 80f, 2f, 8f, Weapon(animal.ToLowerInvariant() + "_spiritcaller_bite", ItemType.OneHandedWeapon, new HitData.DamageTypes { m_slash = 30f }, default, 2f)));
         Staff("StaffSpiritCaller", new Attack { m_attackEitr = 100f, m_attackHealthPercentage = 40f, m_attackCooldown = 2f, m_attackWarmup = 0.6f,
             m_attackProjectile = Spawner("staff_spiritcaller_spawn", 3, 2f, animals.ToArray()) });
-        var sphere = new StatusEffect { m_name = "$se_vengeance_sphere", m_ttl = 60f, m_radius = 5f };
-        Prefab("SE_VengeanceSphere", sphere);
+        var sphere = new StatusEffect { name = "SE_VengeanceSphere", m_name = "$se_vengeance_sphere", m_ttl = 60f, m_radius = 5f };
         Staff("StaffFrostOrbs", new Attack { m_attackEitr = 100f, m_attackHealthPercentage = 40f, m_attackWarmup = 0.5f, m_attackStatusEffect = sphere,
             m_attackProjectile = Prefab("staff_frostorb_projectile", new Projectile { m_ttl = 5f,
-                m_spawnOnHit = Prefab("staff_frostorb_chill", new StatusEffect { m_name = "$se_frost", m_duration = 4f, m_ttl = 4f }) }) });
+                m_statusEffect = new StatusEffect { name = "staff_frostorb_chill", m_name = "$se_frost", m_duration = 4f, m_ttl = 4f } }) });
         Staff("StaffThunderBlood", new Attack { m_attackEitr = 40f, m_attackWarmup = 0.7f,
             m_attackProjectile = Prefab("staff_thunderblood_strike", new Aoe { m_radius = 3f, m_force = 20f, m_forceStagger = 20f }) });
         Staff("StaffShield", new Attack { m_attackEitr = 60f, m_attackHealthPercentage = 40f, m_attackCooldown = 2f, m_attackWarmup = 0.5f,
-            m_attackProjectile = Prefab("SE_Shield", new SE_Shield { m_name = "$se_shield", m_ttl = 120f, m_absorbDamage = 200f, m_absorbDamagePerSkillLevel = 5f }) });
+            m_attackStatusEffect = new SE_Shield { name = "SE_Shield", m_name = "$se_shield", m_ttl = 120f, m_absorbDamage = 200f, m_absorbDamagePerSkillLevel = 5f } });
         Staff("StaffSkeleton", new Attack { m_attackEitr = 100f, m_attackHealthPercentage = 40f, m_attackCooldown = 3f, m_attackWarmup = 0.6f,
             m_attackProjectile = Spawner("staff_skeleton_spawn", 1, 1.5f,
                 Summon("Skeleton_Friendly", 40f, 2f, 5f, Weapon("skeleton_sword_friendly", ItemType.OneHandedWeapon, new HitData.DamageTypes { m_slash = 20f }, new HitData.DamageTypes { m_slash = 5f }, 2f)),

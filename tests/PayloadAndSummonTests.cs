@@ -15,6 +15,7 @@ public class PayloadAndSummonTests
         host.Entry<int>("Echo Spike", "Projectile Max Bounces").Value = 9;
         host.Entry<float>("Staff of Frost", "Status Effect Duration").Value = 12f;
         host.Entry<float>("Staff of Protection", "Shield Absorption").Value = 350f;
+        host.Entry<float>("Staff of Protection", "Status Effect Duration").Value = 200f;
 
         var projectile = PluginHost.Component<Projectile>("staff_fireball_projectile");
         var explosion = PluginHost.Component<Aoe>("staff_fireball_explosion");
@@ -23,8 +24,9 @@ public class PayloadAndSummonTests
         Assert.Equal(4f, projectile.m_ttl);
         Assert.Equal(1.5f, projectile.m_damageMultiplier);
         Assert.Equal(9, PluginHost.Component<Projectile>("staff_orbofahri_projectile").m_maxBounces);
-        Assert.Equal(12f, PluginHost.Component<StatusEffect>("staff_iceshards_frost").m_duration);
-        Assert.Equal(350f, PluginHost.Component<SE_Shield>("SE_Shield").m_absorbDamage);
+        Assert.Equal(12f, PluginHost.Component<Projectile>("staff_iceshards_projectile").m_statusEffect.m_duration);
+        var shield = (SE_Shield)PluginHost.Attack("StaffShield").m_attackStatusEffect;
+        Assert.Equal(new[] { 350f, 200f }, new[] { shield.m_absorbDamage, shield.m_ttl });
     }
 
     [Fact]
@@ -37,12 +39,14 @@ public class PayloadAndSummonTests
         host.Entry<float>("Trollstav", "Summon Attack Speed").Value = 2f;
         host.Entry<int>("Trollstav", "Summon Max Spawns").Value = 5;
         host.Entry<float>("Staff of the Wild", "Summon Spread Radius").Value = 3f;
+        host.Entry<float>("Dead Raiser", "Summon Health").Value = 100f;
 
         Assert.Equal(200f, PluginHost.Component<Character>("staff_greenroots_tentaroot").m_health);
         var rootAttack = PluginHost.Component<Attack>("staff_greenroots_tentaroot");
         Assert.Equal(1f, rootAttack.m_attackCooldown);
         Assert.Equal(2f, rootAttack.m_attackAnimationSpeedFactor);
         var troll = PluginHost.Component<Humanoid>("Troll_Summoned");
+        Assert.Equal(new[] { 100f, 100f }, new[] { PluginHost.Component<Humanoid>("Skeleton_Friendly").m_health, PluginHost.Component<Humanoid>("SkeletonArcher_Friendly").m_health });
         Assert.Equal(4.5f, troll.m_walkSpeed);
         Assert.Equal(10.5f, troll.m_runSpeed);
         Assert.Equal(1.5f, PluginHost.Item("troll_summoned_punch").m_shared.m_aiAttackInterval);
@@ -75,8 +79,8 @@ public class PayloadAndSummonTests
         using var host = new PluginHost();
         host.Entry<float>("Northern Vengeance", "Ally Application Radius").Value = 12f;
         host.Entry<float>("Northern Vengeance", "Sphere Duration Multiplier").Value = 2f;
-        Assert.Equal(12f, PluginHost.Component<StatusEffect>("SE_VengeanceSphere").m_radius);
-        var chill = PluginHost.Component<StatusEffect>("staff_frostorb_chill");
+        Assert.Equal(12f, PluginHost.Attack("StaffFrostOrbs").m_attackStatusEffect.m_radius);
+        var chill = PluginHost.Component<Projectile>("staff_frostorb_projectile").m_statusEffect;
         Assert.Equal(8f, chill.m_duration);
         Assert.Equal(8f, chill.m_ttl);
     }

@@ -27,7 +27,9 @@ public class RuntimePatchTests
         host.Entry<float>("Staff of Embers", "Cast Time Multiplier").Value = 0.5f;
         Humanoid caster = Cast("StaffFireball");
         Assert.Equal(2f, caster.m_zanim.m_speed);
-        Assert.Equal(0.2f, caster.m_attackTime, 5);
+        // The prefab's warmup is already halved, so the attack's clock keeps real time: half the cast time, not a quarter.
+        Assert.Equal(0.2f, PluginHost.Attack("StaffFireball").m_attackWarmup, 5);
+        Assert.Equal(0.1f, caster.m_attackTime, 5);
         Humanoid fighter = Cast("skeleton_sword_friendly");
         Assert.Equal(1f, fighter.m_zanim.m_speed);
         Assert.Equal(0.1f, fighter.m_attackTime, 5);
@@ -98,8 +100,8 @@ public class RuntimePatchTests
     {
         using var host = new PluginHost();
         host.Entry<float>("Northern Vengeance", "Sphere Duration Multiplier").Value = 1.5f;
-        var sphere = PluginHost.Component<StatusEffect>("SE_VengeanceSphere");
-        var frost = PluginHost.Component<StatusEffect>("staff_iceshards_frost");
+        var sphere = PluginHost.Attack("StaffFrostOrbs").m_attackStatusEffect;
+        var frost = PluginHost.Component<Projectile>("staff_iceshards_projectile").m_statusEffect;
         sphere.SetLevel(2, 10f);
         frost.SetLevel(2, 10f);
         Assert.Equal(180f, sphere.m_ttl);

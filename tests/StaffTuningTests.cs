@@ -28,6 +28,18 @@ public class StaffTuningTests
         Assert.Contains("Vanilla: 35.", host.Ui<float>("Staff of Embers", "Eitr Cost").Description);
         Assert.False(host.Ui<float>("Staff of Embers", "Cooldown").Browsable);
         Assert.True(host.Ui<float>("Staff of the Wild", "Cooldown").Browsable);
+        Assert.True(host.Ui<float>("Staff of Embers", "Explosion / AOE Radius").Browsable);
+        Assert.Equal(120f, host.Entry<float>("Staff of Protection", "Status Effect Duration").Value);
+        Assert.True(host.Ui<float>("Staff of Protection", "Status Effect Duration").Browsable);
+        Assert.Equal(40f, host.Entry<float>("Dead Raiser", "Summon Health").Value);
+        Assert.True(host.Ui<float>("Dead Raiser", "Summon Health").Browsable);
+
+        // A config file written before these settings reached the shield and the skeletons holds 0 for them.
+        host.Entry<float>("Dead Raiser", "Summon Health").Value = 0f;
+        host.Entry<float>("Staff of Protection", "Status Effect Duration").Value = 0f;
+        host.Start();
+        Assert.Equal(40f, PluginHost.Component<Humanoid>("Skeleton_Friendly").m_health);
+        Assert.Equal(120f, PluginHost.Attack("StaffShield").m_attackStatusEffect.m_ttl);
     }
 
     [Fact]

@@ -316,7 +316,7 @@ public sealed class Plugin : BaseUnityPlugin
             float speedMultiplier = MathF.Round(MathF.Max(0.1f, MathF.Min(3f, cfg.SummonWalkSpeed.Value.Value)) * 10f) / 10f;
             if (Math.Abs(cfg.SummonWalkSpeed.Value.Value - speedMultiplier) > 0.0001f) cfg.SummonWalkSpeed.Value.Value = speedMultiplier;
         }
-        ApplyGraphField(baseline.SummonGraphFields, new[] { "Character" }, "m_health", cfg.SummonHealth);
+        ApplyGraphField(baseline.SummonGraphFields, new[] { "Character", "Humanoid" }, "m_health", cfg.SummonHealth);
         ApplyGraphField(baseline.SummonGraphFields, new[] { "Humanoid" }, "m_walkSpeed", cfg.SummonWalkSpeed);
         ApplyGraphField(baseline.SummonGraphFields, new[] { "Humanoid" }, "m_runSpeed", cfg.SummonWalkSpeed);
         ApplyGraphField(baseline.SummonGraphFields, new[] { "Attack" }, "m_damageMultiplier", cfg.SummonDamageMultiplier);
@@ -444,7 +444,7 @@ public sealed class Plugin : BaseUnityPlugin
         ApplyGraphField(baseline.GraphFields, new[] { "Projectile", "Aoe", "EffectArea" }, "m_force", cfg.Knockback);
         ApplyGraphField(baseline.GraphFields, new[] { "Projectile", "Aoe", "EffectArea" }, "m_forceStagger", cfg.Knockback);
         ApplyGraphField(baseline.GraphFields, new[] { "StatusEffect" }, "m_duration", cfg.StatusEffectDuration);
-        ApplyGraphField(baseline.GraphFields, new[] { "StatusEffect" }, "m_ttl", cfg.StatusEffectDuration);
+        ApplyGraphField(baseline.GraphFields, new[] { "StatusEffect", "SE_Shield" }, "m_ttl", cfg.StatusEffectDuration);
         if (cfg.VengeanceReflectionHeight.IntendedVisible)
         {
             float durationMultiplier = MathF.Max(0.1f, MathF.Min(3f, cfg.VengeanceReflectionHeight.Value.Value));
@@ -780,10 +780,10 @@ public sealed class Plugin : BaseUnityPlugin
             if (_displayName == "Lightning Strike") Init(ExplosionRadius, 3f);
             else
             {
-                InitGraph(baseline.Primary.GraphFields, "Aoe", "m_radius", ExplosionRadius);
-                InitGraph(baseline.Primary.GraphFields, "EffectArea", "m_radius", ExplosionRadius);
+                InitPositiveGraphAny(baseline.Primary.GraphFields, new[] { "Aoe", "EffectArea" }, new[] { "m_radius" }, ExplosionRadius);
             }
-            InitGraph(baseline.Primary.GraphFields, "StatusEffect", "m_duration", StatusEffectDuration);
+            if (StatusEffectDuration.Value.Value <= 0f) StatusEffectDuration.Uninitialized = true; // A config file written while no effect was reached holds 0 here.
+            InitPositiveGraphAny(baseline.Primary.GraphFields, new[] { "StatusEffect", "SE_Shield" }, new[] { "m_duration", "m_ttl" }, StatusEffectDuration);
             if (_displayName == "Staff of Protection")
             {
                 Init(ShieldAbsorption, 200f);
@@ -810,7 +810,8 @@ public sealed class Plugin : BaseUnityPlugin
             InitPositiveGraphAny(baseline.Primary.GraphFields, new[] { "Projectile", "Aoe", "EffectArea" }, new[] { "m_force", "m_forceStagger" }, Knockback);
             InitGraph(baseline.Primary.GraphFields, "Projectile", "m_maxBounces", ProjectileMaxBounces);
             Init(DamageMultiplier, 1f);
-            InitGraph(baseline.Primary.SummonGraphFields, "Character", "m_health", SummonHealth);
+            if (SummonHealth.Value.Value <= 0f) SummonHealth.Uninitialized = true; // A config file written while humanoid summons were missed holds 0 here.
+            InitPositiveGraphAny(baseline.Primary.SummonGraphFields, new[] { "Character", "Humanoid" }, new[] { "m_health" }, SummonHealth);
             if (SummonWalkSpeed.Uninitialized || SummonWalkSpeed.Value.Value <= 0.1f) SummonWalkSpeed.Value.Value = 1f;
             SummonWalkSpeed.Uninitialized = false;
             SummonWalkSpeed.SetBrowsable(SummonWalkSpeed.IntendedVisible, SummonWalkSpeed.UiDescription + " Vanilla: 1.0x.");
@@ -1048,15 +1049,6 @@ public sealed class Plugin : BaseUnityPlugin
         }
     }
 
-    [HarmonyPatch(typeof(Humanoid), "UpdateAttack")]
-    private static class StaffCastUpdatePatch
-    {
-        private static void Prefix(Humanoid __instance, ref float dt)
-        {
-            if (TryGetCastSpeed(__instance.GetCurrentWeapon(), out float speed)) dt *= speed;
-        }
-    }
-
     [HarmonyPatch(typeof(Tameable), "UnsummonMaxInstances")]
     private static class DeadRaiserTameableLimitPatch
     {
@@ -1249,7 +1241,7 @@ public sealed class Plugin : BaseUnityPlugin
         private static bool IsSummonField(string typeName, string fieldName)
         {
             if (typeName == "Character") return fieldName == "m_health";
-            if (typeName == "Humanoid") return fieldName == "m_walkSpeed" || fieldName == "m_runSpeed";
+            if (typeName == "Humanoid") return fieldName == "m_walkSpeed" || fieldName == "m_runSpeed" || fieldName == "m_health";
             if (typeName == "Attack") return fieldName == "m_damageMultiplier" || fieldName == "m_attackCooldown" || fieldName == "m_attackDrawTime" || fieldName == "m_attackAnimationSpeedFactor";
             if (typeName == "SpawnAbility") return fieldName == "m_maxSpawns" || fieldName == "m_spawnRadius";
             return typeName == "ItemDrop" && fieldName == "m_aiAttackInterval";
@@ -1261,9 +1253,11 @@ public sealed class Plugin : BaseUnityPlugin
             var seen = new HashSet<string>(StringComparer.Ordinal);
             var queue = new Queue<(GameObject Object, int Depth)>();
             var visitedRoots = new HashSet<int>();
+            var effects = new List<StatusEffect>(); // Status effects are assets: only the fields that use them reach them.
             if (staffPrefab != null) queue.Enqueue((staffPrefab, 0));
             foreach (var field in attack.GetType().GetFields(System.Reflection.BindingFlags.Public | System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance))
             {
+                if (field.GetValue(attack) is StatusEffect attackEffect) effects.Add(attackEffect);
                 if (!typeof(GameObject).IsAssignableFrom(field.FieldType)) continue;
                 if (field.GetValue(attack) is GameObject prefab && prefab != null) queue.Enqueue((prefab, 0));
             }
@@ -1304,9 +1298,13 @@ public sealed class Plugin : BaseUnityPlugin
                                 foreach (object raw in values)
                                     if (raw is GameObject child && child != null) queue.Enqueue((child, depth + 1));
                         }
+                        else if (field.GetValue(component) is StatusEffect effect) effects.Add(effect);
                     }
                 }
             }
+            foreach (StatusEffect effect in effects)
+                foreach (var field in effect.GetType().GetFields(System.Reflection.BindingFlags.Public | System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance))
+                    if (IsGraphField(effect.GetType().Name, field.Name) && IsNumeric(field.FieldType) && seen.Add(effect.GetInstanceID() + ":" + field.Name)) result.Add(new GraphFieldBaseline(effect, field, field.GetValue(effect)));
             return result;
         }
 
