@@ -183,7 +183,6 @@ public class Humanoid : Character
     }
 
     /// <summary>Advances the current attack; m_attackTime keeps the time it has run.</summary>
-    [MethodImpl(MethodImplOptions.NoInlining)]
     public void UpdateAttack(float dt)
     {
         m_attackTime += dt;
