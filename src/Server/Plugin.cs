@@ -108,36 +108,36 @@ public sealed class Plugin : BaseUnityPlugin
 
     private static void ApplyDeadRaiserSpawnLimit(ServerStaffConfig cfg)
     {
-        var card = Jotunn.Managers.PrefabManager.Instance.GetPrefab("staff_skeleton_spawn")?.GetComponent<SpawnAbility>();
-        if (card == null) return;
-        var type = card.GetType();
+        var spawnAbility = PrefabManager.Instance.GetPrefab("staff_skeleton_spawn")?.GetComponent<SpawnAbility>();
+        if (spawnAbility == null) return;
+        var type = spawnAbility.GetType();
         var setMax = type.GetField("m_setMaxInstancesFromWeaponLevel", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.Public | System.Reflection.BindingFlags.NonPublic);
         var maxSpawns = type.GetField("m_maxSpawns", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.Public | System.Reflection.BindingFlags.NonPublic);
         var levelUp = type.GetField("m_levelUpSettings", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.Public | System.Reflection.BindingFlags.NonPublic);
         if (setMax == null || maxSpawns == null) return;
         if (!_deadRaiserSpawnBaselineCaptured)
         {
-            _deadRaiserSetMaxFromWeaponLevel = Convert.ToBoolean(setMax.GetValue(card));
-            _deadRaiserMaxSpawns = Convert.ToInt32(maxSpawns.GetValue(card));
-            if (levelUp?.GetValue(card) is System.Collections.IList len)
+            _deadRaiserSetMaxFromWeaponLevel = Convert.ToBoolean(setMax.GetValue(spawnAbility));
+            _deadRaiserMaxSpawns = Convert.ToInt32(maxSpawns.GetValue(spawnAbility));
+            if (levelUp?.GetValue(spawnAbility) is System.Collections.IList levels)
             {
-                _deadRaiserLevelUpSettings = new object[len.Count];
-                len.CopyTo(_deadRaiserLevelUpSettings, 0);
+                _deadRaiserLevelUpSettings = new object[levels.Count];
+                levels.CopyTo(_deadRaiserLevelUpSettings, 0);
             }
             _deadRaiserSpawnBaselineCaptured = true;
         }
         if (cfg.IgnoreSummonLimit.IntendedVisible && cfg.IgnoreSummonLimit.Value.Value)
         {
-            setMax.SetValue(card, false);
-            if (levelUp?.GetValue(card) is System.Collections.IList list) list.Clear();
+            setMax.SetValue(spawnAbility, false);
+            if (levelUp?.GetValue(spawnAbility) is System.Collections.IList list) list.Clear();
             int effectiveMax = Math.Max(1, Math.Max(cfg.SummonsPerCast.Value.Value, cfg.SummonMaxSpawns.Value.Value));
-            maxSpawns.SetValue(card, effectiveMax);
+            maxSpawns.SetValue(spawnAbility, effectiveMax);
         }
         else
         {
-            setMax.SetValue(card, _deadRaiserSetMaxFromWeaponLevel);
-            maxSpawns.SetValue(card, _deadRaiserMaxSpawns);
-            if (levelUp?.GetValue(card) is System.Collections.IList list)
+            setMax.SetValue(spawnAbility, _deadRaiserSetMaxFromWeaponLevel);
+            maxSpawns.SetValue(spawnAbility, _deadRaiserMaxSpawns);
+            if (levelUp?.GetValue(spawnAbility) is System.Collections.IList list)
             {
                 list.Clear();
                 foreach (var entry in _deadRaiserLevelUpSettings) list.Add(entry);
