@@ -289,10 +289,10 @@ public sealed class Plugin : BaseUnityPlugin
         SetFloat(attack, "m_projectileVel", baseline.ProjectileVelocity, cfg.ProjectileSpeed);
         SetFloat(attack, "m_projectileAccuracyMin", baseline.ProjectileAccuracyMin, cfg.ProjectileAccuracyMin);
         SetInt(attack, "m_projectiles", baseline.Projectiles, primary && cfg.SummonsPerCast.IntendedVisible ? cfg.SummonsPerCast : cfg.ProjectileCount);
-        if (cfg.DrawTime.IntendedVisible)
+        if (cfg.CastTimeMultiplier.IntendedVisible)
         {
-            float speedMultiplier = MathF.Round(MathF.Max(0.1f, MathF.Min(3f, cfg.DrawTime.Value.Value)) * 10f) / 10f;
-            if (Math.Abs(cfg.DrawTime.Value.Value - speedMultiplier) > 0.0001f) cfg.DrawTime.Value.Value = speedMultiplier;
+            float speedMultiplier = MathF.Round(MathF.Max(0.1f, MathF.Min(3f, cfg.CastTimeMultiplier.Value.Value)) * 10f) / 10f;
+            if (Math.Abs(cfg.CastTimeMultiplier.Value.Value - speedMultiplier) > 0.0001f) cfg.CastTimeMultiplier.Value.Value = speedMultiplier;
             if (baseline.DrawTime > 0f) SetField(attack, "m_attackDrawTime", baseline.DrawTime * speedMultiplier);
             if (baseline.AttackWarmup > 0f) SetField(attack, "m_attackWarmup", baseline.AttackWarmup * speedMultiplier);
             if (baseline.AttackAnimationSpeedFactor > 0f) SetField(attack, "m_attackAnimationSpeedFactor", baseline.AttackAnimationSpeedFactor / speedMultiplier);
@@ -431,8 +431,8 @@ public sealed class Plugin : BaseUnityPlugin
         Plugin plugin = _instance;
         string name = weapon?.m_dropPrefab?.name;
         if (plugin == null || string.IsNullOrEmpty(name) || !plugin._configs.TryGetValue(name, out ServerStaffConfig cfg)) return false;
-        if (!cfg.DrawTime.IntendedVisible) return false;
-        float multiplier = cfg.DrawTime.Value.Value;
+        if (!cfg.CastTimeMultiplier.IntendedVisible) return false;
+        float multiplier = cfg.CastTimeMultiplier.Value.Value;
         if (multiplier <= 0f || float.IsNaN(multiplier) || float.IsInfinity(multiplier)) return false;
         speed = 1f / multiplier;
         return !Mathf.Approximately(speed, 1f);
@@ -664,7 +664,7 @@ public sealed class Plugin : BaseUnityPlugin
         public readonly ServerTuning<float> ProjectileVelocity, ProjectileVelocityMax;
         public readonly ServerTuning<int> ProjectileMaxBounces;
         public readonly ServerTuning<int> ProjectileCount;
-        public readonly ServerTuning<float> DrawTime;
+        public readonly ServerTuning<float> CastTimeMultiplier;
         public readonly ServerTuning<float> ChainChance, ChainChancePerTarget, ChainDelay, ChainStartChance;
         public readonly ServerTuning<float> ChainStartChanceFalloff, ChainStartDelay, ChainAttackMaxTime;
         public readonly ServerTuning<int> ChainMaxTargets, ChainMinTargets, AttackChainLevels;
@@ -712,7 +712,7 @@ public sealed class Plugin : BaseUnityPlugin
             ProjectileVelocityMax = TuneFloat(config, s, "Projectile Velocity Max", 0f, "Projectile component maximum velocity when exposed.");
             ProjectileMaxBounces = TuneInt(config, s, "Projectile Max Bounces", 0, "Maximum number of times the projectile can bounce to another target.");
             ProjectileCount = TuneInt(config, s, s == "Lightning Strike" ? "Strikes Per Cast" : "Projectile Count", 0, s == "Lightning Strike" ? "Number of lightning strikes produced by each cast." : "Number of projectiles fired.");
-            DrawTime = TuneFloat(config, s, "Cast Time Multiplier", 1f, "Multiplier for the staff's normal cast time. 1.0 is vanilla, 0.5 casts in half the time, and 2.0 takes twice as long.");
+            CastTimeMultiplier = TuneFloat(config, s, "Cast Time Multiplier", 1f, "Multiplier for the staff's normal cast time. 1.0 is vanilla, 0.5 casts in half the time, and 2.0 takes twice as long.");
             ChainChance = TuneFloat(config, s, "Chain Chance", 0f, "Chain chance.");
             ChainChancePerTarget = TuneFloat(config, s, "Chain Chance Per Target", 0f, "Per-target chain chance adjustment.");
             ChainMaxTargets = TuneInt(config, s, "Chain Max Targets", 0, "Maximum chain targets.");
@@ -765,9 +765,9 @@ public sealed class Plugin : BaseUnityPlugin
             else Init(HealthCostPercent, baseline.Primary.HealthPercent * 100f);
             if (baseline.Primary.Cooldown > 0f) Init(Cooldown, baseline.Primary.Cooldown);
             else Cooldown.SetBrowsable(false);
-            if (DrawTime.Uninitialized || DrawTime.Value.Value <= 0.1f) DrawTime.Value.Value = 1f;
-            DrawTime.Uninitialized = false;
-            DrawTime.SetBrowsable(true, DrawTime.UiDescription + " Vanilla: 1.0x.");
+            if (CastTimeMultiplier.Uninitialized || CastTimeMultiplier.Value.Value <= 0.1f) CastTimeMultiplier.Value.Value = 1f;
+            CastTimeMultiplier.Uninitialized = false;
+            CastTimeMultiplier.SetBrowsable(true, CastTimeMultiplier.UiDescription + " Vanilla: 1.0x.");
             if (baseline.Primary.AttackForce > 0f) Init(AttackForce, baseline.Primary.AttackForce);
             else AttackForce.SetBrowsable(false);
             Init(ProjectileSpeed, baseline.Primary.ProjectileVelocity);
@@ -899,7 +899,7 @@ public sealed class Plugin : BaseUnityPlugin
             yield return BlockPower; yield return BlockPowerPerLevel; yield return DeflectionForce; yield return DeflectionForcePerLevel;
             yield return TimedBlockBonus; yield return BlockStaminaUseFlatValue; yield return BlockStaminaUseModifier;
             yield return EitrCost; yield return HealthCostPercent; yield return Cooldown; yield return AttackForce; yield return AttackForceForward;
-            yield return ProjectileAccuracyMin; yield return ProjectileSpeed; yield return ProjectileLifetime; yield return ProjectileVelocity; yield return ProjectileVelocityMax; yield return ProjectileMaxBounces; yield return ProjectileCount; yield return DrawTime;
+            yield return ProjectileAccuracyMin; yield return ProjectileSpeed; yield return ProjectileLifetime; yield return ProjectileVelocity; yield return ProjectileVelocityMax; yield return ProjectileMaxBounces; yield return ProjectileCount; yield return CastTimeMultiplier;
             yield return ChainChance; yield return ChainChancePerTarget; yield return ChainMaxTargets; yield return ChainDelay; yield return ChainStartChance;
             yield return ChainStartChanceFalloff; yield return ChainStartDelay;
             yield return ExplosionRadius; yield return Knockback; yield return StatusEffectDuration; yield return ShieldAbsorption; yield return ShieldAbsorptionPerBloodMagicLevel;
@@ -918,7 +918,7 @@ public sealed class Plugin : BaseUnityPlugin
             yield return EitrCost.Mode; yield return EitrCost.Value; yield return HealthCostPercent.Mode; yield return HealthCostPercent.Value; yield return Cooldown.Mode; yield return Cooldown.Value;
             yield return AttackForce.Mode; yield return AttackForce.Value; yield return AttackForceForward.Mode; yield return AttackForceForward.Value;
             yield return ProjectileAccuracyMin.Mode; yield return ProjectileAccuracyMin.Value; yield return ProjectileSpeed.Mode; yield return ProjectileSpeed.Value;
-            yield return ProjectileLifetime.Mode; yield return ProjectileLifetime.Value; yield return ProjectileVelocity.Mode; yield return ProjectileVelocity.Value; yield return ProjectileVelocityMax.Mode; yield return ProjectileVelocityMax.Value; yield return ProjectileMaxBounces.Mode; yield return ProjectileMaxBounces.Value; yield return ProjectileCount.Mode; yield return ProjectileCount.Value; yield return DrawTime.Mode; yield return DrawTime.Value;
+            yield return ProjectileLifetime.Mode; yield return ProjectileLifetime.Value; yield return ProjectileVelocity.Mode; yield return ProjectileVelocity.Value; yield return ProjectileVelocityMax.Mode; yield return ProjectileVelocityMax.Value; yield return ProjectileMaxBounces.Mode; yield return ProjectileMaxBounces.Value; yield return ProjectileCount.Mode; yield return ProjectileCount.Value; yield return CastTimeMultiplier.Mode; yield return CastTimeMultiplier.Value;
             yield return ChainChance.Mode; yield return ChainChance.Value; yield return ChainChancePerTarget.Mode; yield return ChainChancePerTarget.Value;
             yield return ChainMaxTargets.Mode; yield return ChainMaxTargets.Value; yield return ChainDelay.Mode; yield return ChainDelay.Value;
             yield return ChainStartChance.Mode; yield return ChainStartChance.Value; yield return ChainStartChanceFalloff.Mode; yield return ChainStartChanceFalloff.Value;
