@@ -445,9 +445,9 @@ public sealed class Plugin : BaseUnityPlugin
         ApplyGraphField(baseline.GraphFields, new[] { "Projectile", "Aoe", "EffectArea" }, "m_forceStagger", cfg.Knockback);
         ApplyGraphField(baseline.GraphFields, new[] { "StatusEffect" }, "m_duration", cfg.StatusEffectDuration);
         ApplyGraphField(baseline.GraphFields, new[] { "StatusEffect", "SE_Shield" }, "m_ttl", cfg.StatusEffectDuration);
-        if (cfg.VengeanceReflectionHeight.IntendedVisible)
+        if (cfg.VengeanceDurationMultiplier.IntendedVisible)
         {
-            float durationMultiplier = MathF.Max(0.1f, MathF.Min(3f, cfg.VengeanceReflectionHeight.Value.Value));
+            float durationMultiplier = MathF.Max(0.1f, MathF.Min(3f, cfg.VengeanceDurationMultiplier.Value.Value));
             foreach (var field in baseline.GraphFields)
             {
                 if (field.ComponentTypeName != "StatusEffect") continue;
@@ -670,7 +670,7 @@ public sealed class Plugin : BaseUnityPlugin
         public readonly ServerTuning<int> ChainMaxTargets, ChainMinTargets, AttackChainLevels;
         public readonly ServerTuning<float> ExplosionRadius, Knockback, StatusEffectDuration;
         public readonly ServerTuning<float> ShieldAbsorption, ShieldAbsorptionPerBloodMagicLevel;
-        public readonly ServerTuning<float> VengeanceSphereRadius, VengeanceReflectionHeight;
+        public readonly ServerTuning<float> VengeanceSphereRadius, VengeanceDurationMultiplier;
         public readonly ServerTuning<float> SummonHealth;
         public readonly ServerTuning<float> SummonWalkSpeed, SummonRunSpeed;
         public readonly ServerTuning<float> SummonMeleeDamageMultiplier, SummonArcherDamageMultiplier;
@@ -729,7 +729,7 @@ public sealed class Plugin : BaseUnityPlugin
             ShieldAbsorption = TuneFloat(config, s, "Shield Absorption", 0f, "Base damage the Staff of Protection barrier can absorb.");
             ShieldAbsorptionPerBloodMagicLevel = TuneFloat(config, s, "Shield Absorption Per Blood Magic Level", 0f, "Additional barrier absorption per Blood Magic level.");
             VengeanceSphereRadius = TuneFloat(config, s, "Ally Application Radius", 1f, "Distance around the caster in which allies receive Vengeance Sphere. Vanilla: 5 m. This does not change the visual bubble size.");
-            VengeanceReflectionHeight = TuneFloat(config, s, "Sphere Duration Multiplier", 1f, "Multiplier for Northern Vengeance's normal sphere duration. 1.0 is vanilla, 0.5 is half duration, and 2.0 is double duration.");
+            VengeanceDurationMultiplier = TuneFloat(config, s, "Sphere Duration Multiplier", 1f, "Multiplier for Northern Vengeance's normal sphere duration. 1.0 is vanilla, 0.5 is half duration, and 2.0 is double duration.");
             SummonHealth = TuneFloat(config, s, "Summon Health", 0f, "Base health of creatures summoned by this staff.");
             SummonWalkSpeed = TuneFloat(config, s, "Summon Movement Speed", 1f, "Multiplier for the summon creature's normal movement speed. 1.0 is vanilla, 0.5 is half speed, and 2.0 is double speed.");
             SummonRunSpeed = TuneFloat(config, s, "Summon Run Speed", 0f, "Running speed of creatures summoned by this staff.");
@@ -801,11 +801,11 @@ public sealed class Plugin : BaseUnityPlugin
             else { InitGraph(baseline.Primary.GraphFields, "ShieldDome", "m_wrapSphereRadius", VengeanceSphereRadius); }
             if (_displayName == "Northern Vengeance")
             {
-                if (VengeanceReflectionHeight.Uninitialized || VengeanceReflectionHeight.Value.Value <= 0.1f) VengeanceReflectionHeight.Value.Value = 1f;
-                VengeanceReflectionHeight.Uninitialized = false;
-                VengeanceReflectionHeight.SetBrowsable(true, VengeanceReflectionHeight.UiDescription + " Vanilla: 1.0x (60 seconds per staff quality level). ");
+                if (VengeanceDurationMultiplier.Uninitialized || VengeanceDurationMultiplier.Value.Value <= 0.1f) VengeanceDurationMultiplier.Value.Value = 1f;
+                VengeanceDurationMultiplier.Uninitialized = false;
+                VengeanceDurationMultiplier.SetBrowsable(true, VengeanceDurationMultiplier.UiDescription + " Vanilla: 1.0x (60 seconds per staff quality level). ");
             }
-            else VengeanceReflectionHeight.SetBrowsable(false);
+            else VengeanceDurationMultiplier.SetBrowsable(false);
             InitPositiveGraph(baseline.Primary.GraphFields, "Projectile", new[] { "m_ttl", "m_ttlMax" }, ProjectileLifetime);
             InitPositiveGraphAny(baseline.Primary.GraphFields, new[] { "Projectile", "Aoe", "EffectArea" }, new[] { "m_force", "m_forceStagger" }, Knockback);
             InitGraph(baseline.Primary.GraphFields, "Projectile", "m_maxBounces", ProjectileMaxBounces);
@@ -903,7 +903,7 @@ public sealed class Plugin : BaseUnityPlugin
             yield return ChainChance; yield return ChainChancePerTarget; yield return ChainMaxTargets; yield return ChainDelay; yield return ChainStartChance;
             yield return ChainStartChanceFalloff; yield return ChainStartDelay;
             yield return ExplosionRadius; yield return Knockback; yield return StatusEffectDuration; yield return ShieldAbsorption; yield return ShieldAbsorptionPerBloodMagicLevel;
-            yield return VengeanceSphereRadius; yield return VengeanceReflectionHeight; yield return SummonHealth;
+            yield return VengeanceSphereRadius; yield return VengeanceDurationMultiplier; yield return SummonHealth;
             yield return SummonWalkSpeed; yield return SummonRunSpeed; yield return SummonMeleeDamageMultiplier; yield return SummonArcherDamageMultiplier; yield return SummonDamagePerLevelMultiplier; yield return SummonDamageMultiplier; yield return SummonFinalDamageMultiplier; yield return SummonsPerCast; yield return SummonMaxSpawns; yield return IgnoreSummonLimit; yield return SummonSpawnRadius; yield return AllowStarredSummons; yield return OneStarChance; yield return TwoStarChance; yield return SummonAttackCooldown;
             yield return DamageMultiplier; yield return Damage; yield return DamagePerHit;
         }
@@ -926,7 +926,7 @@ public sealed class Plugin : BaseUnityPlugin
             yield return ExplosionRadius.Mode; yield return ExplosionRadius.Value; yield return Knockback.Mode; yield return Knockback.Value;
             yield return StatusEffectDuration.Mode; yield return StatusEffectDuration.Value;
             yield return ShieldAbsorption.Mode; yield return ShieldAbsorption.Value; yield return ShieldAbsorptionPerBloodMagicLevel.Mode; yield return ShieldAbsorptionPerBloodMagicLevel.Value;
-            yield return VengeanceSphereRadius.Mode; yield return VengeanceSphereRadius.Value; yield return VengeanceReflectionHeight.Mode; yield return VengeanceReflectionHeight.Value; yield return SummonHealth.Mode; yield return SummonHealth.Value;
+            yield return VengeanceSphereRadius.Mode; yield return VengeanceSphereRadius.Value; yield return VengeanceDurationMultiplier.Mode; yield return VengeanceDurationMultiplier.Value; yield return SummonHealth.Mode; yield return SummonHealth.Value;
             yield return SummonWalkSpeed.Mode; yield return SummonWalkSpeed.Value; yield return SummonRunSpeed.Mode; yield return SummonRunSpeed.Value; yield return SummonMeleeDamageMultiplier.Mode; yield return SummonMeleeDamageMultiplier.Value; yield return SummonArcherDamageMultiplier.Mode; yield return SummonArcherDamageMultiplier.Value; yield return SummonDamagePerLevelMultiplier.Mode; yield return SummonDamagePerLevelMultiplier.Value; yield return SummonDamageMultiplier.Mode; yield return SummonDamageMultiplier.Value; yield return SummonFinalDamageMultiplier.Mode; yield return SummonFinalDamageMultiplier.Value; yield return SummonsPerCast.Mode; yield return SummonsPerCast.Value; yield return SummonMaxSpawns.Mode; yield return SummonMaxSpawns.Value; yield return IgnoreSummonLimit.Mode; yield return IgnoreSummonLimit.Value; yield return AllowStarredSummons.Mode; yield return AllowStarredSummons.Value; yield return OneStarChance.Mode; yield return OneStarChance.Value; yield return TwoStarChance.Mode; yield return TwoStarChance.Value; yield return SummonSpawnRadius.Mode; yield return SummonSpawnRadius.Value; yield return SummonAttackCooldown.Mode; yield return SummonAttackCooldown.Value; yield return DamageMultiplier.Mode; yield return DamageMultiplier.Value; yield return Damage.Mode; yield return Damage.Value; yield return DamagePerHit.Mode; yield return DamagePerHit.Value;
         }
         private static AcceptableValueBase RangeFor(string key)
@@ -1104,9 +1104,9 @@ public sealed class Plugin : BaseUnityPlugin
         {
             Plugin plugin = _instance;
             if (plugin == null || __instance == null || !IsVengeanceSphere(__instance)) return;
-            if (!plugin._configs.TryGetValue("StaffFrostOrbs", out ServerStaffConfig cfg) || !cfg.VengeanceReflectionHeight.IntendedVisible) return;
+            if (!plugin._configs.TryGetValue("StaffFrostOrbs", out ServerStaffConfig cfg) || !cfg.VengeanceDurationMultiplier.IntendedVisible) return;
 
-            float multiplier = Mathf.Clamp(cfg.VengeanceReflectionHeight.Value.Value, 0.1f, 3f);
+            float multiplier = Mathf.Clamp(cfg.VengeanceDurationMultiplier.Value.Value, 0.1f, 3f);
             __instance.m_ttl = 60f * Mathf.Max(1, itemLevel) * multiplier;
         }
     }
