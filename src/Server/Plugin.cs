@@ -320,31 +320,31 @@ public sealed class Plugin : BaseUnityPlugin
         ApplyGraphField(baseline.SummonGraphFields, new[] { "Humanoid" }, "m_walkSpeed", cfg.SummonWalkSpeed);
         ApplyGraphField(baseline.SummonGraphFields, new[] { "Humanoid" }, "m_runSpeed", cfg.SummonWalkSpeed);
         ApplyGraphField(baseline.SummonGraphFields, new[] { "Attack" }, "m_damageMultiplier", cfg.SummonDamageMultiplier);
-        if (cfg.SummonAttackCooldown.IntendedVisible)
+        if (cfg.SummonAttackSpeed.IntendedVisible)
         {
-            float cooldownMultiplier = MathF.Round(MathF.Max(0.1f, MathF.Min(3f, cfg.SummonAttackCooldown.Value.Value)) * 10f) / 10f;
-            if (Math.Abs(cfg.SummonAttackCooldown.Value.Value - cooldownMultiplier) > 0.0001f) cfg.SummonAttackCooldown.Value.Value = cooldownMultiplier;
+            float attackSpeedMultiplier = MathF.Round(MathF.Max(0.1f, MathF.Min(3f, cfg.SummonAttackSpeed.Value.Value)) * 10f) / 10f;
+            if (Math.Abs(cfg.SummonAttackSpeed.Value.Value - attackSpeedMultiplier) > 0.0001f) cfg.SummonAttackSpeed.Value.Value = attackSpeedMultiplier;
             foreach (var field in baseline.SummonGraphFields)
             {
                 if (field.ComponentTypeName == "Attack" && field.FieldName == "m_attackCooldown")
                 {
                     float vanilla = Convert.ToSingle(field.VanillaValue, System.Globalization.CultureInfo.InvariantCulture);
-                    field.Field.SetValue(field.Target, vanilla / cooldownMultiplier);
+                    field.Field.SetValue(field.Target, vanilla / attackSpeedMultiplier);
                 }
                 else if (field.ComponentTypeName == "Attack" && field.FieldName == "m_attackDrawTime")
                 {
                     float vanilla = Convert.ToSingle(field.VanillaValue, System.Globalization.CultureInfo.InvariantCulture);
-                    if (vanilla > 0f) field.Field.SetValue(field.Target, vanilla / cooldownMultiplier);
+                    if (vanilla > 0f) field.Field.SetValue(field.Target, vanilla / attackSpeedMultiplier);
                 }
                 else if (field.ComponentTypeName == "Attack" && field.FieldName == "m_attackAnimationSpeedFactor")
                 {
                     float vanilla = Convert.ToSingle(field.VanillaValue, System.Globalization.CultureInfo.InvariantCulture);
-                    if (vanilla > 0f) field.Field.SetValue(field.Target, vanilla * cooldownMultiplier);
+                    if (vanilla > 0f) field.Field.SetValue(field.Target, vanilla * attackSpeedMultiplier);
                 }
                 else if (field.FieldName == "m_aiAttackInterval")
                 {
                     float vanilla = Convert.ToSingle(field.VanillaValue, System.Globalization.CultureInfo.InvariantCulture);
-                    if (vanilla > 0f) field.Field.SetValue(field.Target, vanilla / cooldownMultiplier);
+                    if (vanilla > 0f) field.Field.SetValue(field.Target, vanilla / attackSpeedMultiplier);
                 }
             }
         }
@@ -675,7 +675,7 @@ public sealed class Plugin : BaseUnityPlugin
         public readonly ServerTuning<float> SummonWalkSpeed, SummonRunSpeed;
         public readonly ServerTuning<float> SummonMeleeDamageMultiplier, SummonArcherDamageMultiplier;
         public readonly ServerTuning<float> SummonDamagePerLevelMultiplier;
-        public readonly ServerTuning<float> SummonDamageMultiplier, SummonFinalDamageMultiplier, SummonAttackCooldown;
+        public readonly ServerTuning<float> SummonDamageMultiplier, SummonFinalDamageMultiplier, SummonAttackSpeed;
         public readonly ServerTuning<int> SummonMaxSpawns, SummonsPerCast;
         public readonly ServerTuning<bool> IgnoreSummonLimit;
         public readonly ServerTuning<float> SummonSpawnRadius;
@@ -738,7 +738,7 @@ public sealed class Plugin : BaseUnityPlugin
             SummonDamagePerLevelMultiplier = TuneFloat(config, s, "Summon Damage Per Level Multiplier", 0f, "Multiplier applied to summon weapon m_damagesPerLevel. This is weapon-quality scaling, not Blood Magic skill scaling.");
             SummonDamageMultiplier = TuneFloat(config, s, "Summon Attack Damage Multiplier", 0f, "Multiplier for a referenced summon Attack.m_damageMultiplier field when exposed.");
             SummonFinalDamageMultiplier = TuneFloat(config, s, "Summon Damage Multiplier", 1f, "Multiplier applied to damage dealt by summons created by this staff.");
-            SummonAttackCooldown = TuneFloat(config, s, "Summon Attack Speed", 1f, "Multiplier for summon attack rate. 1.0 is vanilla, 0.5 is half speed, and 2.0 is twice as fast.");
+            SummonAttackSpeed = TuneFloat(config, s, "Summon Attack Speed", 1f, "Multiplier for summon attack rate. 1.0 is vanilla, 0.5 is half speed, and 2.0 is twice as fast.");
             SummonMaxSpawns = TuneInt(config, s, "Summon Max Spawns", 0, "Maximum number of creatures this staff can keep summoned at once.");
             SummonsPerCast = TuneInt(config, s, "Summons Per Cast", 0, "Number of creatures this staff attempts to conjure with one cast.");
             IgnoreSummonLimit = TuneBool(config, s, "Ignore Summon Limit", false, "When enabled, this staff ignores its normal skill/quality-based summon-count restriction. The effective summon cap is raised to at least Summons Per Cast.");
@@ -816,10 +816,10 @@ public sealed class Plugin : BaseUnityPlugin
             SummonWalkSpeed.Uninitialized = false;
             SummonWalkSpeed.SetBrowsable(SummonWalkSpeed.IntendedVisible, SummonWalkSpeed.UiDescription + " Vanilla: 1.0x.");
             SummonRunSpeed.SetBrowsable(false);
-            if (SummonAttackCooldown.Uninitialized || SummonAttackCooldown.Value.Value <= 0.1f) SummonAttackCooldown.Value.Value = 1f;
-            SummonAttackCooldown.Uninitialized = false;
+            if (SummonAttackSpeed.Uninitialized || SummonAttackSpeed.Value.Value <= 0.1f) SummonAttackSpeed.Value.Value = 1f;
+            SummonAttackSpeed.Uninitialized = false;
             bool hasSummonAttackCooldown = baseline.Primary.SummonGraphFields.Exists(field => ((field.ComponentTypeName == "Attack" && (field.FieldName == "m_attackCooldown" || field.FieldName == "m_attackDrawTime" || field.FieldName == "m_attackAnimationSpeedFactor")) || field.FieldName == "m_aiAttackInterval") && Convert.ToSingle(field.VanillaValue) > 0f);
-            SummonAttackCooldown.SetBrowsable(SummonAttackCooldown.IntendedVisible && hasSummonAttackCooldown, SummonAttackCooldown.UiDescription + " Vanilla: 1.0x.");
+            SummonAttackSpeed.SetBrowsable(SummonAttackSpeed.IntendedVisible && hasSummonAttackCooldown, SummonAttackSpeed.UiDescription + " Vanilla: 1.0x.");
             InitGraph(baseline.Primary.SummonGraphFields, "SpawnAbility", "m_maxSpawns", SummonMaxSpawns);
             Init(SummonsPerCast, baseline.Primary.Projectiles);
             if (_displayName == "Staff of the Wild") Init(SummonSpawnRadius, 0f);
@@ -904,7 +904,7 @@ public sealed class Plugin : BaseUnityPlugin
             yield return ChainStartChanceFalloff; yield return ChainStartDelay;
             yield return ExplosionRadius; yield return Knockback; yield return StatusEffectDuration; yield return ShieldAbsorption; yield return ShieldAbsorptionPerBloodMagicLevel;
             yield return VengeanceSphereRadius; yield return VengeanceDurationMultiplier; yield return SummonHealth;
-            yield return SummonWalkSpeed; yield return SummonRunSpeed; yield return SummonMeleeDamageMultiplier; yield return SummonArcherDamageMultiplier; yield return SummonDamagePerLevelMultiplier; yield return SummonDamageMultiplier; yield return SummonFinalDamageMultiplier; yield return SummonsPerCast; yield return SummonMaxSpawns; yield return IgnoreSummonLimit; yield return SummonSpawnRadius; yield return AllowStarredSummons; yield return OneStarChance; yield return TwoStarChance; yield return SummonAttackCooldown;
+            yield return SummonWalkSpeed; yield return SummonRunSpeed; yield return SummonMeleeDamageMultiplier; yield return SummonArcherDamageMultiplier; yield return SummonDamagePerLevelMultiplier; yield return SummonDamageMultiplier; yield return SummonFinalDamageMultiplier; yield return SummonsPerCast; yield return SummonMaxSpawns; yield return IgnoreSummonLimit; yield return SummonSpawnRadius; yield return AllowStarredSummons; yield return OneStarChance; yield return TwoStarChance; yield return SummonAttackSpeed;
             yield return DamageMultiplier; yield return Damage; yield return DamagePerHit;
         }
         private IEnumerable<ConfigEntryBase> Entries()
@@ -927,7 +927,7 @@ public sealed class Plugin : BaseUnityPlugin
             yield return StatusEffectDuration.Mode; yield return StatusEffectDuration.Value;
             yield return ShieldAbsorption.Mode; yield return ShieldAbsorption.Value; yield return ShieldAbsorptionPerBloodMagicLevel.Mode; yield return ShieldAbsorptionPerBloodMagicLevel.Value;
             yield return VengeanceSphereRadius.Mode; yield return VengeanceSphereRadius.Value; yield return VengeanceDurationMultiplier.Mode; yield return VengeanceDurationMultiplier.Value; yield return SummonHealth.Mode; yield return SummonHealth.Value;
-            yield return SummonWalkSpeed.Mode; yield return SummonWalkSpeed.Value; yield return SummonRunSpeed.Mode; yield return SummonRunSpeed.Value; yield return SummonMeleeDamageMultiplier.Mode; yield return SummonMeleeDamageMultiplier.Value; yield return SummonArcherDamageMultiplier.Mode; yield return SummonArcherDamageMultiplier.Value; yield return SummonDamagePerLevelMultiplier.Mode; yield return SummonDamagePerLevelMultiplier.Value; yield return SummonDamageMultiplier.Mode; yield return SummonDamageMultiplier.Value; yield return SummonFinalDamageMultiplier.Mode; yield return SummonFinalDamageMultiplier.Value; yield return SummonsPerCast.Mode; yield return SummonsPerCast.Value; yield return SummonMaxSpawns.Mode; yield return SummonMaxSpawns.Value; yield return IgnoreSummonLimit.Mode; yield return IgnoreSummonLimit.Value; yield return AllowStarredSummons.Mode; yield return AllowStarredSummons.Value; yield return OneStarChance.Mode; yield return OneStarChance.Value; yield return TwoStarChance.Mode; yield return TwoStarChance.Value; yield return SummonSpawnRadius.Mode; yield return SummonSpawnRadius.Value; yield return SummonAttackCooldown.Mode; yield return SummonAttackCooldown.Value; yield return DamageMultiplier.Mode; yield return DamageMultiplier.Value; yield return Damage.Mode; yield return Damage.Value; yield return DamagePerHit.Mode; yield return DamagePerHit.Value;
+            yield return SummonWalkSpeed.Mode; yield return SummonWalkSpeed.Value; yield return SummonRunSpeed.Mode; yield return SummonRunSpeed.Value; yield return SummonMeleeDamageMultiplier.Mode; yield return SummonMeleeDamageMultiplier.Value; yield return SummonArcherDamageMultiplier.Mode; yield return SummonArcherDamageMultiplier.Value; yield return SummonDamagePerLevelMultiplier.Mode; yield return SummonDamagePerLevelMultiplier.Value; yield return SummonDamageMultiplier.Mode; yield return SummonDamageMultiplier.Value; yield return SummonFinalDamageMultiplier.Mode; yield return SummonFinalDamageMultiplier.Value; yield return SummonsPerCast.Mode; yield return SummonsPerCast.Value; yield return SummonMaxSpawns.Mode; yield return SummonMaxSpawns.Value; yield return IgnoreSummonLimit.Mode; yield return IgnoreSummonLimit.Value; yield return AllowStarredSummons.Mode; yield return AllowStarredSummons.Value; yield return OneStarChance.Mode; yield return OneStarChance.Value; yield return TwoStarChance.Mode; yield return TwoStarChance.Value; yield return SummonSpawnRadius.Mode; yield return SummonSpawnRadius.Value; yield return SummonAttackSpeed.Mode; yield return SummonAttackSpeed.Value; yield return DamageMultiplier.Mode; yield return DamageMultiplier.Value; yield return Damage.Mode; yield return Damage.Value; yield return DamagePerHit.Mode; yield return DamagePerHit.Value;
         }
         private static AcceptableValueBase RangeFor(string key)
         {
