@@ -311,14 +311,14 @@ public sealed class Plugin : BaseUnityPlugin
 
     private static void ApplySummonGraph(ServerAttackBaseline baseline, ServerStaffConfig cfg)
     {
-        if (cfg.SummonWalkSpeed.IntendedVisible)
+        if (cfg.SummonMovementSpeed.IntendedVisible)
         {
-            float speedMultiplier = MathF.Round(MathF.Max(0.1f, MathF.Min(3f, cfg.SummonWalkSpeed.Value.Value)) * 10f) / 10f;
-            if (Math.Abs(cfg.SummonWalkSpeed.Value.Value - speedMultiplier) > 0.0001f) cfg.SummonWalkSpeed.Value.Value = speedMultiplier;
+            float speedMultiplier = MathF.Round(MathF.Max(0.1f, MathF.Min(3f, cfg.SummonMovementSpeed.Value.Value)) * 10f) / 10f;
+            if (Math.Abs(cfg.SummonMovementSpeed.Value.Value - speedMultiplier) > 0.0001f) cfg.SummonMovementSpeed.Value.Value = speedMultiplier;
         }
         ApplyGraphField(baseline.SummonGraphFields, new[] { "Character", "Humanoid" }, "m_health", cfg.SummonHealth);
-        ApplyGraphField(baseline.SummonGraphFields, new[] { "Humanoid" }, "m_walkSpeed", cfg.SummonWalkSpeed);
-        ApplyGraphField(baseline.SummonGraphFields, new[] { "Humanoid" }, "m_runSpeed", cfg.SummonWalkSpeed);
+        ApplyGraphField(baseline.SummonGraphFields, new[] { "Humanoid" }, "m_walkSpeed", cfg.SummonMovementSpeed);
+        ApplyGraphField(baseline.SummonGraphFields, new[] { "Humanoid" }, "m_runSpeed", cfg.SummonMovementSpeed);
         ApplyGraphField(baseline.SummonGraphFields, new[] { "Attack" }, "m_damageMultiplier", cfg.SummonDamageMultiplier);
         if (cfg.SummonAttackSpeed.IntendedVisible)
         {
@@ -672,7 +672,7 @@ public sealed class Plugin : BaseUnityPlugin
         public readonly ServerTuning<float> ShieldAbsorption, ShieldAbsorptionPerBloodMagicLevel;
         public readonly ServerTuning<float> VengeanceSphereRadius, VengeanceDurationMultiplier;
         public readonly ServerTuning<float> SummonHealth;
-        public readonly ServerTuning<float> SummonWalkSpeed, SummonRunSpeed;
+        public readonly ServerTuning<float> SummonMovementSpeed, SummonRunSpeed;
         public readonly ServerTuning<float> SummonMeleeDamageMultiplier, SummonArcherDamageMultiplier;
         public readonly ServerTuning<float> SummonDamagePerLevelMultiplier;
         public readonly ServerTuning<float> SummonDamageMultiplier, SummonFinalDamageMultiplier, SummonAttackSpeed;
@@ -731,7 +731,7 @@ public sealed class Plugin : BaseUnityPlugin
             VengeanceSphereRadius = TuneFloat(config, s, "Ally Application Radius", 1f, "Distance around the caster in which allies receive Vengeance Sphere. Vanilla: 5 m. This does not change the visual bubble size.");
             VengeanceDurationMultiplier = TuneFloat(config, s, "Sphere Duration Multiplier", 1f, "Multiplier for Northern Vengeance's normal sphere duration. 1.0 is vanilla, 0.5 is half duration, and 2.0 is double duration.");
             SummonHealth = TuneFloat(config, s, "Summon Health", 0f, "Base health of creatures summoned by this staff.");
-            SummonWalkSpeed = TuneFloat(config, s, "Summon Movement Speed", 1f, "Multiplier for the summon creature's normal movement speed. 1.0 is vanilla, 0.5 is half speed, and 2.0 is double speed.");
+            SummonMovementSpeed = TuneFloat(config, s, "Summon Movement Speed", 1f, "Multiplier for the summon creature's normal movement speed. 1.0 is vanilla, 0.5 is half speed, and 2.0 is double speed.");
             SummonRunSpeed = TuneFloat(config, s, "Summon Run Speed", 0f, "Running speed of creatures summoned by this staff.");
             SummonMeleeDamageMultiplier = TuneFloat(config, s, "Summon Melee Damage Multiplier", 0f, "Multiplier applied to Dead Raiser melee summon damage.");
             SummonArcherDamageMultiplier = TuneFloat(config, s, "Summon Archer Damage Multiplier", 0f, "Multiplier applied to Dead Raiser archer summon damage.");
@@ -812,9 +812,9 @@ public sealed class Plugin : BaseUnityPlugin
             Init(DamageMultiplier, 1f);
             if (SummonHealth.Value.Value <= 0f) SummonHealth.Uninitialized = true; // A config file written while humanoid summons were missed holds 0 here.
             InitPositiveGraphAny(baseline.Primary.SummonGraphFields, new[] { "Character", "Humanoid" }, new[] { "m_health" }, SummonHealth);
-            if (SummonWalkSpeed.Uninitialized || SummonWalkSpeed.Value.Value <= 0.1f) SummonWalkSpeed.Value.Value = 1f;
-            SummonWalkSpeed.Uninitialized = false;
-            SummonWalkSpeed.SetBrowsable(SummonWalkSpeed.IntendedVisible, SummonWalkSpeed.UiDescription + " Vanilla: 1.0x.");
+            if (SummonMovementSpeed.Uninitialized || SummonMovementSpeed.Value.Value <= 0.1f) SummonMovementSpeed.Value.Value = 1f;
+            SummonMovementSpeed.Uninitialized = false;
+            SummonMovementSpeed.SetBrowsable(SummonMovementSpeed.IntendedVisible, SummonMovementSpeed.UiDescription + " Vanilla: 1.0x.");
             SummonRunSpeed.SetBrowsable(false);
             if (SummonAttackSpeed.Uninitialized || SummonAttackSpeed.Value.Value <= 0.1f) SummonAttackSpeed.Value.Value = 1f;
             SummonAttackSpeed.Uninitialized = false;
@@ -904,7 +904,7 @@ public sealed class Plugin : BaseUnityPlugin
             yield return ChainStartChanceFalloff; yield return ChainStartDelay;
             yield return ExplosionRadius; yield return Knockback; yield return StatusEffectDuration; yield return ShieldAbsorption; yield return ShieldAbsorptionPerBloodMagicLevel;
             yield return VengeanceSphereRadius; yield return VengeanceDurationMultiplier; yield return SummonHealth;
-            yield return SummonWalkSpeed; yield return SummonRunSpeed; yield return SummonMeleeDamageMultiplier; yield return SummonArcherDamageMultiplier; yield return SummonDamagePerLevelMultiplier; yield return SummonDamageMultiplier; yield return SummonFinalDamageMultiplier; yield return SummonsPerCast; yield return SummonMaxSpawns; yield return IgnoreSummonLimit; yield return SummonSpawnRadius; yield return AllowStarredSummons; yield return OneStarChance; yield return TwoStarChance; yield return SummonAttackSpeed;
+            yield return SummonMovementSpeed; yield return SummonRunSpeed; yield return SummonMeleeDamageMultiplier; yield return SummonArcherDamageMultiplier; yield return SummonDamagePerLevelMultiplier; yield return SummonDamageMultiplier; yield return SummonFinalDamageMultiplier; yield return SummonsPerCast; yield return SummonMaxSpawns; yield return IgnoreSummonLimit; yield return SummonSpawnRadius; yield return AllowStarredSummons; yield return OneStarChance; yield return TwoStarChance; yield return SummonAttackSpeed;
             yield return DamageMultiplier; yield return Damage; yield return DamagePerHit;
         }
         private IEnumerable<ConfigEntryBase> Entries()
@@ -927,7 +927,7 @@ public sealed class Plugin : BaseUnityPlugin
             yield return StatusEffectDuration.Mode; yield return StatusEffectDuration.Value;
             yield return ShieldAbsorption.Mode; yield return ShieldAbsorption.Value; yield return ShieldAbsorptionPerBloodMagicLevel.Mode; yield return ShieldAbsorptionPerBloodMagicLevel.Value;
             yield return VengeanceSphereRadius.Mode; yield return VengeanceSphereRadius.Value; yield return VengeanceDurationMultiplier.Mode; yield return VengeanceDurationMultiplier.Value; yield return SummonHealth.Mode; yield return SummonHealth.Value;
-            yield return SummonWalkSpeed.Mode; yield return SummonWalkSpeed.Value; yield return SummonRunSpeed.Mode; yield return SummonRunSpeed.Value; yield return SummonMeleeDamageMultiplier.Mode; yield return SummonMeleeDamageMultiplier.Value; yield return SummonArcherDamageMultiplier.Mode; yield return SummonArcherDamageMultiplier.Value; yield return SummonDamagePerLevelMultiplier.Mode; yield return SummonDamagePerLevelMultiplier.Value; yield return SummonDamageMultiplier.Mode; yield return SummonDamageMultiplier.Value; yield return SummonFinalDamageMultiplier.Mode; yield return SummonFinalDamageMultiplier.Value; yield return SummonsPerCast.Mode; yield return SummonsPerCast.Value; yield return SummonMaxSpawns.Mode; yield return SummonMaxSpawns.Value; yield return IgnoreSummonLimit.Mode; yield return IgnoreSummonLimit.Value; yield return AllowStarredSummons.Mode; yield return AllowStarredSummons.Value; yield return OneStarChance.Mode; yield return OneStarChance.Value; yield return TwoStarChance.Mode; yield return TwoStarChance.Value; yield return SummonSpawnRadius.Mode; yield return SummonSpawnRadius.Value; yield return SummonAttackSpeed.Mode; yield return SummonAttackSpeed.Value; yield return DamageMultiplier.Mode; yield return DamageMultiplier.Value; yield return Damage.Mode; yield return Damage.Value; yield return DamagePerHit.Mode; yield return DamagePerHit.Value;
+            yield return SummonMovementSpeed.Mode; yield return SummonMovementSpeed.Value; yield return SummonRunSpeed.Mode; yield return SummonRunSpeed.Value; yield return SummonMeleeDamageMultiplier.Mode; yield return SummonMeleeDamageMultiplier.Value; yield return SummonArcherDamageMultiplier.Mode; yield return SummonArcherDamageMultiplier.Value; yield return SummonDamagePerLevelMultiplier.Mode; yield return SummonDamagePerLevelMultiplier.Value; yield return SummonDamageMultiplier.Mode; yield return SummonDamageMultiplier.Value; yield return SummonFinalDamageMultiplier.Mode; yield return SummonFinalDamageMultiplier.Value; yield return SummonsPerCast.Mode; yield return SummonsPerCast.Value; yield return SummonMaxSpawns.Mode; yield return SummonMaxSpawns.Value; yield return IgnoreSummonLimit.Mode; yield return IgnoreSummonLimit.Value; yield return AllowStarredSummons.Mode; yield return AllowStarredSummons.Value; yield return OneStarChance.Mode; yield return OneStarChance.Value; yield return TwoStarChance.Mode; yield return TwoStarChance.Value; yield return SummonSpawnRadius.Mode; yield return SummonSpawnRadius.Value; yield return SummonAttackSpeed.Mode; yield return SummonAttackSpeed.Value; yield return DamageMultiplier.Mode; yield return DamageMultiplier.Value; yield return Damage.Mode; yield return Damage.Value; yield return DamagePerHit.Mode; yield return DamagePerHit.Value;
         }
         private static AcceptableValueBase RangeFor(string key)
         {
