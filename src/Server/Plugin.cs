@@ -319,7 +319,7 @@ public sealed class Plugin : BaseUnityPlugin
         ApplyGraphField(baseline.SummonGraphFields, new[] { "Character", "Humanoid" }, "m_health", cfg.SummonHealth);
         ApplyGraphField(baseline.SummonGraphFields, new[] { "Humanoid" }, "m_walkSpeed", cfg.SummonMovementSpeed);
         ApplyGraphField(baseline.SummonGraphFields, new[] { "Humanoid" }, "m_runSpeed", cfg.SummonMovementSpeed);
-        ApplyGraphField(baseline.SummonGraphFields, new[] { "Attack" }, "m_damageMultiplier", cfg.SummonDamageMultiplier);
+        ApplyGraphField(baseline.SummonGraphFields, new[] { "Attack" }, "m_damageMultiplier", cfg.SummonAttackDamageMultiplier);
         if (cfg.SummonAttackSpeed.IntendedVisible)
         {
             float attackSpeedMultiplier = MathF.Round(MathF.Max(0.1f, MathF.Min(3f, cfg.SummonAttackSpeed.Value.Value)) * 10f) / 10f;
@@ -675,7 +675,7 @@ public sealed class Plugin : BaseUnityPlugin
         public readonly ServerTuning<float> SummonMovementSpeed, SummonRunSpeed;
         public readonly ServerTuning<float> SummonMeleeDamageMultiplier, SummonArcherDamageMultiplier;
         public readonly ServerTuning<float> SummonDamagePerLevelMultiplier;
-        public readonly ServerTuning<float> SummonDamageMultiplier, SummonFinalDamageMultiplier, SummonAttackSpeed;
+        public readonly ServerTuning<float> SummonAttackDamageMultiplier, SummonFinalDamageMultiplier, SummonAttackSpeed;
         public readonly ServerTuning<int> SummonMaxSpawns, SummonsPerCast;
         public readonly ServerTuning<bool> IgnoreSummonLimit;
         public readonly ServerTuning<float> SummonSpawnRadius;
@@ -736,7 +736,7 @@ public sealed class Plugin : BaseUnityPlugin
             SummonMeleeDamageMultiplier = TuneFloat(config, s, "Summon Melee Damage Multiplier", 0f, "Multiplier applied to Dead Raiser melee summon damage.");
             SummonArcherDamageMultiplier = TuneFloat(config, s, "Summon Archer Damage Multiplier", 0f, "Multiplier applied to Dead Raiser archer summon damage.");
             SummonDamagePerLevelMultiplier = TuneFloat(config, s, "Summon Damage Per Level Multiplier", 0f, "Multiplier applied to summon weapon m_damagesPerLevel. This is weapon-quality scaling, not Blood Magic skill scaling.");
-            SummonDamageMultiplier = TuneFloat(config, s, "Summon Attack Damage Multiplier", 0f, "Multiplier for a referenced summon Attack.m_damageMultiplier field when exposed.");
+            SummonAttackDamageMultiplier = TuneFloat(config, s, "Summon Attack Damage Multiplier", 0f, "Multiplier for a referenced summon Attack.m_damageMultiplier field when exposed.");
             SummonFinalDamageMultiplier = TuneFloat(config, s, "Summon Damage Multiplier", 1f, "Multiplier applied to damage dealt by summons created by this staff.");
             SummonAttackSpeed = TuneFloat(config, s, "Summon Attack Speed", 1f, "Multiplier for summon attack rate. 1.0 is vanilla, 0.5 is half speed, and 2.0 is twice as fast.");
             SummonMaxSpawns = TuneInt(config, s, "Summon Max Spawns", 0, "Maximum number of creatures this staff can keep summoned at once.");
@@ -904,7 +904,7 @@ public sealed class Plugin : BaseUnityPlugin
             yield return ChainStartChanceFalloff; yield return ChainStartDelay;
             yield return ExplosionRadius; yield return Knockback; yield return StatusEffectDuration; yield return ShieldAbsorption; yield return ShieldAbsorptionPerBloodMagicLevel;
             yield return VengeanceSphereRadius; yield return VengeanceDurationMultiplier; yield return SummonHealth;
-            yield return SummonMovementSpeed; yield return SummonRunSpeed; yield return SummonMeleeDamageMultiplier; yield return SummonArcherDamageMultiplier; yield return SummonDamagePerLevelMultiplier; yield return SummonDamageMultiplier; yield return SummonFinalDamageMultiplier; yield return SummonsPerCast; yield return SummonMaxSpawns; yield return IgnoreSummonLimit; yield return SummonSpawnRadius; yield return AllowStarredSummons; yield return OneStarChance; yield return TwoStarChance; yield return SummonAttackSpeed;
+            yield return SummonMovementSpeed; yield return SummonRunSpeed; yield return SummonMeleeDamageMultiplier; yield return SummonArcherDamageMultiplier; yield return SummonDamagePerLevelMultiplier; yield return SummonAttackDamageMultiplier; yield return SummonFinalDamageMultiplier; yield return SummonsPerCast; yield return SummonMaxSpawns; yield return IgnoreSummonLimit; yield return SummonSpawnRadius; yield return AllowStarredSummons; yield return OneStarChance; yield return TwoStarChance; yield return SummonAttackSpeed;
             yield return DamageMultiplier; yield return Damage; yield return DamagePerHit;
         }
         private IEnumerable<ConfigEntryBase> Entries()
@@ -927,7 +927,7 @@ public sealed class Plugin : BaseUnityPlugin
             yield return StatusEffectDuration.Mode; yield return StatusEffectDuration.Value;
             yield return ShieldAbsorption.Mode; yield return ShieldAbsorption.Value; yield return ShieldAbsorptionPerBloodMagicLevel.Mode; yield return ShieldAbsorptionPerBloodMagicLevel.Value;
             yield return VengeanceSphereRadius.Mode; yield return VengeanceSphereRadius.Value; yield return VengeanceDurationMultiplier.Mode; yield return VengeanceDurationMultiplier.Value; yield return SummonHealth.Mode; yield return SummonHealth.Value;
-            yield return SummonMovementSpeed.Mode; yield return SummonMovementSpeed.Value; yield return SummonRunSpeed.Mode; yield return SummonRunSpeed.Value; yield return SummonMeleeDamageMultiplier.Mode; yield return SummonMeleeDamageMultiplier.Value; yield return SummonArcherDamageMultiplier.Mode; yield return SummonArcherDamageMultiplier.Value; yield return SummonDamagePerLevelMultiplier.Mode; yield return SummonDamagePerLevelMultiplier.Value; yield return SummonDamageMultiplier.Mode; yield return SummonDamageMultiplier.Value; yield return SummonFinalDamageMultiplier.Mode; yield return SummonFinalDamageMultiplier.Value; yield return SummonsPerCast.Mode; yield return SummonsPerCast.Value; yield return SummonMaxSpawns.Mode; yield return SummonMaxSpawns.Value; yield return IgnoreSummonLimit.Mode; yield return IgnoreSummonLimit.Value; yield return AllowStarredSummons.Mode; yield return AllowStarredSummons.Value; yield return OneStarChance.Mode; yield return OneStarChance.Value; yield return TwoStarChance.Mode; yield return TwoStarChance.Value; yield return SummonSpawnRadius.Mode; yield return SummonSpawnRadius.Value; yield return SummonAttackSpeed.Mode; yield return SummonAttackSpeed.Value; yield return DamageMultiplier.Mode; yield return DamageMultiplier.Value; yield return Damage.Mode; yield return Damage.Value; yield return DamagePerHit.Mode; yield return DamagePerHit.Value;
+            yield return SummonMovementSpeed.Mode; yield return SummonMovementSpeed.Value; yield return SummonRunSpeed.Mode; yield return SummonRunSpeed.Value; yield return SummonMeleeDamageMultiplier.Mode; yield return SummonMeleeDamageMultiplier.Value; yield return SummonArcherDamageMultiplier.Mode; yield return SummonArcherDamageMultiplier.Value; yield return SummonDamagePerLevelMultiplier.Mode; yield return SummonDamagePerLevelMultiplier.Value; yield return SummonAttackDamageMultiplier.Mode; yield return SummonAttackDamageMultiplier.Value; yield return SummonFinalDamageMultiplier.Mode; yield return SummonFinalDamageMultiplier.Value; yield return SummonsPerCast.Mode; yield return SummonsPerCast.Value; yield return SummonMaxSpawns.Mode; yield return SummonMaxSpawns.Value; yield return IgnoreSummonLimit.Mode; yield return IgnoreSummonLimit.Value; yield return AllowStarredSummons.Mode; yield return AllowStarredSummons.Value; yield return OneStarChance.Mode; yield return OneStarChance.Value; yield return TwoStarChance.Mode; yield return TwoStarChance.Value; yield return SummonSpawnRadius.Mode; yield return SummonSpawnRadius.Value; yield return SummonAttackSpeed.Mode; yield return SummonAttackSpeed.Value; yield return DamageMultiplier.Mode; yield return DamageMultiplier.Value; yield return Damage.Mode; yield return Damage.Value; yield return DamagePerHit.Mode; yield return DamagePerHit.Value;
         }
         private static AcceptableValueBase RangeFor(string key)
         {
