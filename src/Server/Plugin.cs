@@ -216,11 +216,11 @@ public sealed class Plugin : BaseUnityPlugin
     {
         if (effect == null) return false;
         string name = effect.name ?? string.Empty;
-        string saved = effect.m_name ?? string.Empty;
+        string displayName = effect.m_name ?? string.Empty;
         return name.IndexOf("FrostOrbs", StringComparison.OrdinalIgnoreCase) >= 0
             || name.IndexOf("Vengeance", StringComparison.OrdinalIgnoreCase) >= 0
-            || saved.IndexOf("frostorbs", StringComparison.OrdinalIgnoreCase) >= 0
-            || saved.IndexOf("vengeance", StringComparison.OrdinalIgnoreCase) >= 0;
+            || displayName.IndexOf("frostorbs", StringComparison.OrdinalIgnoreCase) >= 0
+            || displayName.IndexOf("vengeance", StringComparison.OrdinalIgnoreCase) >= 0;
     }
 
 
@@ -1050,14 +1050,14 @@ public sealed class Plugin : BaseUnityPlugin
     }
 
     [HarmonyPatch(typeof(Tameable), "UnsummonMaxInstances")]
-    private static class DeadRaiserTameableLimitPatch
+    private static class TameableSummonLimitPatch
     {
         private static bool Prefix(Tameable __instance)
         {
-            Plugin p = _instance;
+            Plugin plugin = _instance;
             Character character = __instance?.gameObject?.GetComponent<Character>();
             string summoningStaff = character != null ? GetSummonStaffPrefab(character) : null;
-            if (p == null || summoningStaff == null || !p._configs.TryGetValue(summoningStaff, out ServerStaffConfig cfg)) return true;
+            if (plugin == null || summoningStaff == null || !plugin._configs.TryGetValue(summoningStaff, out ServerStaffConfig cfg)) return true;
             return !cfg.IgnoreSummonLimit.IntendedVisible || !cfg.IgnoreSummonLimit.Value.Value;
         }
     }
