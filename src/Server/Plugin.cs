@@ -946,37 +946,37 @@ public sealed class Plugin : BaseUnityPlugin
         private static ServerTuning<float> TuneFloat(ConfigFile config, string section, string key, float value, string description)
         {
             bool visible = IsVisible(section, key);
-            var ui = new ConfigurationManagerAttributes { Browsable = false };
+            var modeUi = new ConfigurationManagerAttributes { Browsable = false };
             var mode = key.Contains("Multiplier", StringComparison.Ordinal) || key == "Summon Movement Speed" || key == "Summon Attack Speed" || key == "Cast Time Multiplier" || key == "Sphere Duration Multiplier"
                 ? ModifierMode.Multiplier : ModifierMode.Override;
             bool created = config.ContainsKey(new ConfigDefinition("Internal / " + section, key + " Mode"));
-            var m = config.BindConfigInOrder("Internal / " + section, key + " Mode", mode, "Internal modifier mode.", true, true, true, null, null, ui);
-            m.Value = mode;
-            var ui2 = new ConfigurationManagerAttributes { Browsable = visible, Description = description };
-            var v = config.BindConfigInOrder(section, key, value, description, true, false, true, RangeFor(key), null, ui2);
-            return new ServerTuning<float>(m, v, !created, ui2, description, visible);
+            var modeEntry = config.BindConfigInOrder("Internal / " + section, key + " Mode", mode, "Internal modifier mode.", true, true, true, null, null, modeUi);
+            modeEntry.Value = mode;
+            var valueUi = new ConfigurationManagerAttributes { Browsable = visible, Description = description };
+            var valueEntry = config.BindConfigInOrder(section, key, value, description, true, false, true, RangeFor(key), null, valueUi);
+            return new ServerTuning<float>(modeEntry, valueEntry, !created, valueUi, description, visible);
         }
         private static ServerTuning<int> TuneInt(ConfigFile config, string section, string key, int value, string description)
         {
             bool visible = IsVisible(section, key);
-            var ui = new ConfigurationManagerAttributes { Browsable = false };
+            var modeUi = new ConfigurationManagerAttributes { Browsable = false };
             bool created = config.ContainsKey(new ConfigDefinition("Internal / " + section, key + " Mode"));
-            var m = config.BindConfigInOrder("Internal / " + section, key + " Mode", ModifierMode.Override, "Internal modifier mode.", true, true, true, null, null, ui);
-            m.Value = ModifierMode.Override;
+            var modeEntry = config.BindConfigInOrder("Internal / " + section, key + " Mode", ModifierMode.Override, "Internal modifier mode.", true, true, true, null, null, modeUi);
+            modeEntry.Value = ModifierMode.Override;
             AcceptableValueBase range = key == "Projectile Count" ? new AcceptableValueRange<int>(1, 50) : key == "Strikes Per Cast" ? new AcceptableValueRange<int>(1, 20) : key == "Summons Per Cast" ? new AcceptableValueRange<int>(1, 20) : key == "Summon Max Spawns" ? new AcceptableValueRange<int>(1, 100) : key == "Projectile Max Bounces" ? new AcceptableValueRange<int>(0, 200) : null;
-            var ui2 = new ConfigurationManagerAttributes { Browsable = visible, Description = description };
-            var v = config.BindConfigInOrder(section, key, value, description, true, false, true, range, null, ui2);
-            return new ServerTuning<int>(m, v, !created, ui2, description, visible);
+            var valueUi = new ConfigurationManagerAttributes { Browsable = visible, Description = description };
+            var valueEntry = config.BindConfigInOrder(section, key, value, description, true, false, true, range, null, valueUi);
+            return new ServerTuning<int>(modeEntry, valueEntry, !created, valueUi, description, visible);
         }
         private static ServerTuning<bool> TuneBool(ConfigFile config, string section, string key, bool value, string description)
         {
             bool visible = IsVisible(section, key);
-            var ui = new ConfigurationManagerAttributes { Browsable = false };
-            var m = config.BindConfigInOrder("Internal / " + section, key + " Mode", ModifierMode.Override, "Internal modifier mode.", true, true, true, null, null, ui);
-            m.Value = ModifierMode.Override;
-            var ui2 = new ConfigurationManagerAttributes { Browsable = visible, Description = description };
-            var v = config.BindConfigInOrder(section, key, value, description, true, false, true, null, null, ui2);
-            return new ServerTuning<bool>(m, v, false, ui2, description, visible);
+            var modeUi = new ConfigurationManagerAttributes { Browsable = false };
+            var modeEntry = config.BindConfigInOrder("Internal / " + section, key + " Mode", ModifierMode.Override, "Internal modifier mode.", true, true, true, null, null, modeUi);
+            modeEntry.Value = ModifierMode.Override;
+            var valueUi = new ConfigurationManagerAttributes { Browsable = visible, Description = description };
+            var valueEntry = config.BindConfigInOrder(section, key, value, description, true, false, true, null, null, valueUi);
+            return new ServerTuning<bool>(modeEntry, valueEntry, false, valueUi, description, visible);
         }
     }
 
